@@ -1253,7 +1253,7 @@ public sealed class InitializeComponentEmitter
     /// </summary>
     private string? EmitElementInstance(XamlObjectNode node, IXamlTypeInfo type)
     {
-        if (type.PrimitiveKind != XamlPrimitiveKind.Unsupported)
+        if (type.PrimitiveKind != XamlPrimitiveKind.None)
         {
             if (!TryBuildElementValueExpression(node, type, out var literal))
             {
@@ -1336,7 +1336,7 @@ public sealed class InitializeComponentEmitter
     private bool TryBuildElementValueExpression(XamlObjectNode node, IXamlTypeInfo type, out string expression)
     {
         expression = null!;
-        if (type.PrimitiveKind != XamlPrimitiveKind.Unsupported)
+        if (type.PrimitiveKind != XamlPrimitiveKind.None)
         {
             var text = CollectText(node);
             if (!XamlValueConverter.TryConvert(type, text, out expression))

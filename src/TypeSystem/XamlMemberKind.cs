@@ -1,0 +1,11 @@
+namespace Torlerel.Xaml.TypeSystem
+{
+    public enum XamlMemberKind
+    {
+        Unknown,
+        Property,
+        Field,
+        Event,
+        Method,
+    }
+}

@@ -1,0 +1,12 @@
+namespace Torlerel.Xaml.TypeSystem
+{
+    public enum XamlTypeKind
+    {
+        Unknown,
+        Class,
+        Struct,
+        Interface,
+        Enum,
+        Delegate,
+    }
+}
