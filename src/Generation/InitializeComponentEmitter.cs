@@ -1323,7 +1323,8 @@ public sealed class InitializeComponentEmitter
             return;
         }
 
-        if (!TryBuildElementValueExpression(single, childType, out var valueExpression))
+        var valueExpression = EmitElementInstance(single, childType);
+        if (valueExpression == null)
         {
             return;
         }

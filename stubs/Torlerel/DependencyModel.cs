@@ -1,0 +1,29 @@
+// Stand-in for the Torlerel UI runtime, which is not in this repository: only the members that
+// generated code and the examples call.
+using System;
+
+namespace Torlerel.DependencyModel
+{
+    public sealed class DependencyProperty
+    {
+        public DependencyProperty(string name, Type propertyType, object? defaultValue = null)
+        {
+            Name = name;
+            PropertyType = propertyType;
+            DefaultValue = defaultValue;
+        }
+
+        public string Name { get; }
+
+        public Type PropertyType { get; }
+
+        public object? DefaultValue { get; }
+    }
+
+    public interface IDependencyObject
+    {
+        void SetValue(DependencyProperty property, object? value);
+
+        object? GetValue(DependencyProperty property);
+    }
+}
