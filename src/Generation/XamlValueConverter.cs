@@ -211,9 +211,9 @@ namespace Torlerel.Xaml.Generation
                 return false;
             }
 
-            // With no suffix, a whole value such as 3 is written as "3", an int literal that C#
-            // widens to double without loss.
-            expression = result.ToString("R", CultureInfo.InvariantCulture);
+            // The d suffix keeps a whole value such as 3 a double where the target is object, as a
+            // resource dictionary entry is; "3" alone would box an int there.
+            expression = result.ToString("R", CultureInfo.InvariantCulture) + "d";
             return true;
         }
 

@@ -47,7 +47,7 @@ namespace App
     [InlineData("Count", "-42", "-42")]
     [InlineData("Big", "5", "5L")]
     [InlineData("Ratio", "1.5", "1.5f")]
-    [InlineData("Scale", "3", "3")]
+    [InlineData("Scale", "3", "3d")]
     [InlineData("Price", "1,234.5", "1234.5m")]
     [InlineData("Edge", "Left, Top", "global::App.Edges.Left | global::App.Edges.Top")]
     [InlineData("Maybe", "7", "7")]
