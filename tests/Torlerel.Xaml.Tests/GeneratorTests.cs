@@ -1,0 +1,190 @@
+using Torlerel.Xaml.SourceGenerator;
+using Xunit;
+
+namespace Torlerel.Xaml.Tests;
+
+/// <summary>Each generator run as the compiler runs it, over the runtime stand-in, and the generated code executed.</summary>
+public class GeneratorTests
+{
+    [Fact]
+    public void XamlGenerator_BuildsControlsFromMarkup()
+    {
+        const string source = @"
+using System;
+using Torlerel.Controls;
+using Torlerel.Core.Binding;
+using Torlerel.Core.Resources;
+namespace App
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow() { InitializeComponent(); }
+        public int Clicks;
+        public Button Ok => okButton;
+        private void OnClick(object? sender, EventArgs e) { Clicks++; }
+    }
+}
+public static class Probe
+{
+    public static string Run()
+    {
+        var window = new App.MainWindow();
+        window.Ok.PerformClick();
+        var panel = window.Controls[0];
+        var style = panel.Style!;
+        return string.Join(""|"", window.Text, window.Resources[""Gap""]!.GetType().Name,
+            style.TargetType!.Name + "":"" + style.Setters[0].Property + ""="" + style.Setters[0].Value,
+            GridPanel.GetRow(window.Ok), window.Ok.BackColor.Name, BindingOperations.GetBindings(window.Ok)[Control.TextProperty].Path,
+            ResourceLookup.GetReferences(window.Ok)[Control.TagProperty], panel.Controls[1].Text, window.Clicks);
+    }
+}";
+        const string markup = @"<Window xmlns=""clr-namespace:Torlerel.Controls"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml""
+        xmlns:s=""clr-namespace:Torlerel.Core.Styles"" x:Class=""App.MainWindow"" Text=""Main"">
+  <Window.Resources><x:Double x:Key=""Gap"">8</x:Double></Window.Resources>
+  <GridPanel>
+    <GridPanel.Style><s:Style TargetType=""Button""><s:Style.Setters><s:Setter Property=""Text"" Value=""Styled"" /></s:Style.Setters></s:Style></GridPanel.Style>
+    <Button x:Name=""okButton"" Click=""OnClick"" GridPanel.Row=""2"" BackColor=""Red"" Text=""{Binding Title, Mode=OneWay}"" Tag=""{DynamicResource Gap}"" />
+    <Label>Ok</Label>
+  </GridPanel>
+</Window>";
+
+        var run = TestCompilation.Run(new XamlGenerator(), source, ("MainWindow.mxaml", markup));
+
+        Assert.Empty(run.Diagnostics);
+        Assert.Empty(run.CompileErrors);
+        Assert.Contains("private global::Torlerel.Controls.Button okButton = null!;", run.Source);
+        Assert.Equal("Main|Double|Button:Text=Styled|2|Red|Title|DynamicResource Gap|Ok|1", run.RunProbe());
+    }
+
+    [Fact]
+    public void BindingAccessorGenerator_RegistersAccessorsAtModuleLoad()
+    {
+        const string source = @"
+using System.ComponentModel;
+using System.Globalization;
+using System.Linq;
+using Torlerel.Core.Binding;
+namespace App
+{
+    public class Person
+    {
+        public string Name { get; set; } = """";
+        [TypeConverter(typeof(UpperConverter))] public string Nick { get; set; } = """";
+        public string Id => ""p1"";
+    }
+    [TypeConverter(typeof(UpperConverter))] public struct Code { public int Value { get; set; } }
+    public class UpperConverter : TypeConverter
+    {
+        public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value) => ((string)value).ToUpperInvariant();
+    }
+}
+public static class Probe
+{
+    public static string Run()
+    {
+        var person = PropertyAccessorRegistry.CreateInstance(typeof(App.Person));
+        PropertyAccessorRegistry.SetValue(person, ""Name"", ""Ada"");
+        return string.Join(""|"", PropertyAccessorRegistry.GetValue(person, ""Name""), PropertyAccessorRegistry.GetValue(person, ""Id""),
+            string.Join("","", PropertyAccessorRegistry.GetPropertyMetadata(typeof(App.Person)).Select(entry => entry.Name + (entry.IsWritable ? ""+"" : ""-""))),
+            PropertyAccessorRegistry.GetConverter(typeof(string), ""Nick"")!.ConvertFrom(""ada""),
+            PropertyAccessorRegistry.GetConverter(typeof(App.Code), null)!.ConvertFrom(""x""),
+            PropertyAccessorRegistry.GetDependencyProperty(typeof(Torlerel.Controls.Control), ""TextProperty"")!.Name);
+    }
+}";
+
+        var run = TestCompilation.Run(new BindingAccessorGenerator(), source);
+
+        Assert.Empty(run.CompileErrors);
+        Assert.Equal("Ada|p1|Name+,Nick+,Id-|ADA|X|Text", run.RunProbe());
+    }
+
+    [Fact]
+    public void ScriptableGenerator_InvokesMethodsWithJson()
+    {
+        const string source = @"
+using System.Text.Json.Nodes;
+using Torlerel.Controls;
+using Torlerel.Core.Scripting;
+namespace App
+{
+    [Scriptable] public class Calculator { public int Add(int a, int b) => a + b; }
+    public class Echo { public Item Mirror(Item item) => item; }
+    public class Item { public string? Name { get; set; } public int Count { get; set; } }
+    public static class Pages
+    {
+        public static void Open(WebView view) => view.RegisterScriptableObject(new Echo());
+        public static void Open<T>(WebView view, T target) => view.RegisterScriptableObject(target);
+    }
+}
+public static class Probe
+{
+    public static string Run()
+    {
+        var sum = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Add"", JsonNode.Parse(""[2,3]"")!.AsArray()).Result;
+        var echo = ScriptableTypeRegistry.InvokeAsync(new App.Echo(), ""Mirror"", JsonNode.Parse(""[{\""Name\"":\""a\"",\""Count\"":2}]"")!.AsArray()).Result;
+        return sum!.ToJsonString() + ""|"" + echo!.ToJsonString();
+    }
+}";
+
+        var run = TestCompilation.Run(new ScriptableGenerator(), source);
+
+        var warning = Assert.Single(run.Diagnostics);
+        Assert.Equal("TORLEREL0002", warning.Id);
+        Assert.Equal(13, warning.Location.GetLineSpan().StartLinePosition.Line + 1);
+        Assert.Empty(run.CompileErrors);
+        Assert.Equal("5|{\"Name\":\"a\",\"Count\":2}", run.RunProbe());
+    }
+
+    [Fact]
+    public void ThemeJsonRegistrationGenerator_WarnsOnlyForTokenClassesNotCarried()
+    {
+        const string source = @"
+using System.Collections.Generic;
+namespace App
+{
+    public class CarriedTokenOverrides { }
+    public class ListedTokenOverrides { }
+    public class LooseTokenOverrides { }
+}
+namespace Torlerel
+{
+    public partial class TorlerelThemeTokens
+    {
+        public App.CarriedTokenOverrides Carried { get; set; } = new App.CarriedTokenOverrides();
+        public List<App.ListedTokenOverrides> Listed { get; set; } = new List<App.ListedTokenOverrides>();
+    }
+}";
+
+        var run = TestCompilation.Run(new ThemeJsonRegistrationGenerator(), source);
+
+        var warning = Assert.Single(run.Diagnostics);
+        Assert.Equal("TORLEREL0001", warning.Id);
+        Assert.Contains("'LooseTokenOverrides'", warning.GetMessage());
+    }
+
+    [Fact]
+    public void ThemeLayoutMappingGenerator_RegistersGettersAndSetters()
+    {
+        const string source = @"
+using Torlerel;
+namespace App
+{
+    public class CardStyle : TorlerelThemeStyle { public int Width { get; set; } public int Fixed => 1; }
+}
+public static class Probe
+{
+    public static string Run()
+    {
+        var card = new App.CardStyle();
+        var width = ThemeLayoutPropertyRegistry.FindProperty(typeof(App.CardStyle), ""Width"")!;
+        width.SetValue(card, 40);
+        return card.Width + ""|"" + width.GetValue(card) + ""|"" + (ThemeLayoutPropertyRegistry.FindProperty(typeof(App.CardStyle), ""Fixed"") == null);
+    }
+}";
+
+        var run = TestCompilation.Run(new ThemeLayoutMappingGenerator(), source);
+
+        Assert.Empty(run.CompileErrors);
+        Assert.Equal("40|40|True", run.RunProbe());
+    }
+}
