@@ -154,8 +154,9 @@ namespace Torlerel.Xaml.Hover
             string memberName;
             string prefix;
             // The prefix is discarded; the member is looked up on the owner type by local name
-            // only.
+            // only, and a property element's owner qualifier ("Window.Resources") is dropped too.
             XamlContextResolver.SplitQualified(token, out prefix, out memberName);
+            memberName = memberName.Substring(memberName.LastIndexOf('.') + 1);
 
             IXamlTypeInfo owner = XamlContextResolver.ResolveOwner(context, typeSystem);
             if (owner == null)
