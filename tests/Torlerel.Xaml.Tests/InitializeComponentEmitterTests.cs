@@ -78,12 +78,6 @@ namespace Torlerel.Core.Styles
     [InlineData("<Button Text=\"{Binding A, Mode=Sideways}\" />", "MFX017")]
     [InlineData("<Button Text=\"{Binding A, Converter=X}\" />", "MFX017")]
     [InlineData("<s:Style TargetType=\"Nope\" />", "MFX023")]
-    public void Attribute_MistakesAreReportedAtTheirLine(string fragment, string id)
-    {
-        AssertSingleError(Generate("<Window " + Namespaces + " x:Class=\"App.MainWindow\">\n  " + fragment + "\n</Window>"), id, 3);
-    }
-
-    [Theory]
     [InlineData("<Button><Slider.Value>1</Slider.Value></Button>", "MFX019")]
     [InlineData("<Button><Button.Nope>1</Button.Nope></Button>", "MFX018")]
     [InlineData("<local:Plain><local:Plain.Name>x</local:Plain.Name></local:Plain>", "MFX020")]
@@ -94,7 +88,7 @@ namespace Torlerel.Core.Styles
     [InlineData("<s:Style><s:Style.Setters><s:Setter Value=\"x\" /></s:Style.Setters></s:Style>", "MFX024")]
     [InlineData("<local:Host><local:Host.Items><s:Trigger /></local:Host.Items></local:Host>", "MFX026")]
     [InlineData("<local:Host><local:Host.Items><s:DataTrigger /></local:Host.Items></local:Host>", "MFX027")]
-    public void PropertyElement_MistakesAreReportedAtTheirLine(string fragment, string id)
+    public void Element_MistakesAreReportedAtTheirLine(string fragment, string id)
     {
         AssertSingleError(Generate("<Window " + Namespaces + " x:Class=\"App.MainWindow\">\n  " + fragment + "\n</Window>"), id, 3);
     }
