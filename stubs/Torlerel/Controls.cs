@@ -22,16 +22,16 @@ namespace Torlerel.Controls
 
     public class Control : IDependencyObject
     {
-        public static readonly DependencyProperty TextProperty = new DependencyProperty("Text", typeof(string), string.Empty);
-        public static readonly DependencyProperty BackColorProperty = new DependencyProperty("BackColor", typeof(Color), Color.Empty);
-        public static readonly DependencyProperty LocationProperty = new DependencyProperty("Location", typeof(Point), Point.Empty);
-        public static readonly DependencyProperty SizeProperty = new DependencyProperty("Size", typeof(Size), Size.Empty);
-        public static readonly DependencyProperty BoundsProperty = new DependencyProperty("Bounds", typeof(Rectangle), Rectangle.Empty);
-        public static readonly DependencyProperty PaddingProperty = new DependencyProperty("Padding", typeof(Padding), default(Padding));
-        public static readonly DependencyProperty EnabledProperty = new DependencyProperty("Enabled", typeof(bool), true);
-        public static readonly DependencyProperty AnchorProperty = new DependencyProperty("Anchor", typeof(AnchorStyles), AnchorStyles.None);
-        public static readonly DependencyProperty TagProperty = new DependencyProperty("Tag", typeof(object));
-        public static readonly DependencyProperty StyleProperty = new DependencyProperty("Style", typeof(Style));
+        public static readonly DependencyProperty TextProperty = new DependencyProperty("Text", string.Empty);
+        public static readonly DependencyProperty BackColorProperty = new DependencyProperty("BackColor", Color.Empty);
+        public static readonly DependencyProperty LocationProperty = new DependencyProperty("Location", Point.Empty);
+        public static readonly DependencyProperty SizeProperty = new DependencyProperty("Size", Size.Empty);
+        public static readonly DependencyProperty BoundsProperty = new DependencyProperty("Bounds", Rectangle.Empty);
+        public static readonly DependencyProperty PaddingProperty = new DependencyProperty("Padding", default(Padding));
+        public static readonly DependencyProperty EnabledProperty = new DependencyProperty("Enabled", true);
+        public static readonly DependencyProperty AnchorProperty = new DependencyProperty("Anchor", AnchorStyles.None);
+        public static readonly DependencyProperty TagProperty = new DependencyProperty("Tag");
+        public static readonly DependencyProperty StyleProperty = new DependencyProperty("Style");
 
         private readonly Dictionary<DependencyProperty, object?> _values = new Dictionary<DependencyProperty, object?>();
 
@@ -142,7 +142,7 @@ namespace Torlerel.Controls
 
     public class GridPanel : Panel
     {
-        public static readonly DependencyProperty RowProperty = new DependencyProperty("GridPanel.Row", typeof(int), 0);
+        public static readonly DependencyProperty RowProperty = new DependencyProperty("GridPanel.Row", 0);
 
         public static int GetRow(IDependencyObject target)
         {
@@ -164,11 +164,11 @@ namespace Torlerel.Controls
 
     public class Slider : Control
     {
-        public static readonly DependencyProperty ValueProperty = new DependencyProperty("Value", typeof(double), 0d);
-        public static readonly DependencyProperty MinimumProperty = new DependencyProperty("Minimum", typeof(int?));
-        public static readonly DependencyProperty MaximumProperty = new DependencyProperty("Maximum", typeof(long), 100L);
-        public static readonly DependencyProperty SmallChangeProperty = new DependencyProperty("SmallChange", typeof(float), 1f);
-        public static readonly DependencyProperty LargeChangeProperty = new DependencyProperty("LargeChange", typeof(decimal), 10m);
+        public static readonly DependencyProperty ValueProperty = new DependencyProperty("Value", 0d);
+        public static readonly DependencyProperty MinimumProperty = new DependencyProperty("Minimum");
+        public static readonly DependencyProperty MaximumProperty = new DependencyProperty("Maximum", 100L);
+        public static readonly DependencyProperty SmallChangeProperty = new DependencyProperty("SmallChange", 1f);
+        public static readonly DependencyProperty LargeChangeProperty = new DependencyProperty("LargeChange", 10m);
 
         public double Value
         {

@@ -1,21 +1,16 @@
 // Stand-in for the Torlerel UI runtime, which is not in this repository: only the members that
 // generated code and the examples call.
-using System;
-
 namespace Torlerel.DependencyModel
 {
     public sealed class DependencyProperty
     {
-        public DependencyProperty(string name, Type propertyType, object? defaultValue = null)
+        public DependencyProperty(string name, object? defaultValue = null)
         {
             Name = name;
-            PropertyType = propertyType;
             DefaultValue = defaultValue;
         }
 
         public string Name { get; }
-
-        public Type PropertyType { get; }
 
         public object? DefaultValue { get; }
     }
