@@ -1333,24 +1333,17 @@ public sealed class InitializeComponentEmitter
             .AppendLine();
     }
 
-    /// <summary>基元类型子元素 → 字面量表达式；其它类型 → <c>new</c> 构造。</summary>
+    /// <summary>基元类型子元素 → 字面量表达式（仅由 <see cref="EmitElementInstance"/> 对基元类型调用）。</summary>
     private bool TryBuildElementValueExpression(XamlObjectNode node, IXamlTypeInfo type, out string expression)
     {
-        expression = null!;
-        if (type.PrimitiveKind != XamlPrimitiveKind.None)
+        var text = CollectText(node);
+        if (!XamlValueConverter.TryConvert(type, text, out expression))
         {
-            var text = CollectText(node);
-            if (!XamlValueConverter.TryConvert(type, text, out expression))
-            {
-                ReportAtNodeText(XamlDiagnosticKind.ValueConvertFailed, node, text.Length, text,
-                    type.NamespaceQualifiedName, node.TypeName);
-                return false;
-            }
-
-            return true;
+            ReportAtNodeText(XamlDiagnosticKind.ValueConvertFailed, node, text.Length, text,
+                type.NamespaceQualifiedName, node.TypeName);
+            return false;
         }
 
-        expression = "new " + type.FullName + "()";
         return true;
     }
 
