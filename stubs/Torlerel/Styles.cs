@@ -10,6 +10,8 @@ namespace Torlerel.Core.Styles
         public Type? TargetType { get; set; }
 
         public List<Setter> Setters { get; } = new List<Setter>();
+
+        public List<object> Triggers { get; } = new List<object>();
     }
 
     public class Setter
@@ -17,5 +19,23 @@ namespace Torlerel.Core.Styles
         public string Property { get; set; } = string.Empty;
 
         public object? Value { get; set; }
+    }
+
+    public class Trigger
+    {
+        public string Property { get; set; } = string.Empty;
+
+        public object? Value { get; set; }
+
+        public List<Setter> Setters { get; } = new List<Setter>();
+    }
+
+    public class DataTrigger
+    {
+        public string Path { get; set; } = string.Empty;
+
+        public object? Value { get; set; }
+
+        public List<Setter> Setters { get; } = new List<Setter>();
     }
 }

@@ -21,11 +21,6 @@ namespace App
         public string Label { get; set; } = """";
         public List<object> Items { get; } = new List<object>();
     }
-}
-namespace Torlerel.Core.Styles
-{
-    public class Trigger { public string Property { get; set; } = """"; }
-    public class DataTrigger { public string Path { get; set; } = """"; }
 }";
 
     private const string Namespaces =
@@ -86,8 +81,8 @@ namespace Torlerel.Core.Styles
     [InlineData("<s:Style><s:Style.Setters><Button /></s:Style.Setters></s:Style>", "MFX025")]
     [InlineData("<Window.Resources><x:String>a</x:String></Window.Resources>", "MFX021")]
     [InlineData("<s:Style><s:Style.Setters><s:Setter Value=\"x\" /></s:Style.Setters></s:Style>", "MFX024")]
-    [InlineData("<local:Host><local:Host.Items><s:Trigger /></local:Host.Items></local:Host>", "MFX026")]
-    [InlineData("<local:Host><local:Host.Items><s:DataTrigger /></local:Host.Items></local:Host>", "MFX027")]
+    [InlineData("<s:Style><s:Style.Triggers><s:Trigger /></s:Style.Triggers></s:Style>", "MFX026")]
+    [InlineData("<s:Style><s:Style.Triggers><s:DataTrigger /></s:Style.Triggers></s:Style>", "MFX027")]
     public void Element_MistakesAreReportedAtTheirLine(string fragment, string id)
     {
         AssertSingleError(Generate("<Window " + Namespaces + " x:Class=\"App.MainWindow\">\n  " + fragment + "\n</Window>"), id, 3);
