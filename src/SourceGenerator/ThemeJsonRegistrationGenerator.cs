@@ -65,8 +65,8 @@ public sealed class ThemeJsonRegistrationGenerator : IIncrementalGenerator
                 return;
             }
 
-            // Entries are display strings, so the lookup below matches only when both sides format
-            // the type name identically.
+            // Entries are display strings without the nullable annotation, so a `Foo?` property
+            // carries `Foo` as well.
             HashSet<string> registeredNames = CollectTokensPropertyTypeNames(tokensType);
 
             // 扫描程序集内的令牌覆盖类（name 以 "TokenOverrides" 结尾）。
@@ -122,7 +122,7 @@ public sealed class ThemeJsonRegistrationGenerator : IIncrementalGenerator
     /// <summary>把类型本身和其泛型实参（例如 <c>List</c>&lt;<c>X</c>&gt; 里的 <c>X</c>）的名字都登记到集合里。</summary>
     private static void AddTypeName(ITypeSymbol type, HashSet<string> names)
     {
-        names.Add(type.ToDisplayString());
+        names.Add(type.WithNullableAnnotation(NullableAnnotation.NotAnnotated).ToDisplayString());
         if (type is INamedTypeSymbol named)
         {
             // Nullable<T> is unwrapped to T so that a `Foo?` struct property registers `Foo`

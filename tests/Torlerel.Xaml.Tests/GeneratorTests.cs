@@ -14,6 +14,7 @@ using System;
 using Torlerel.Controls;
 using Torlerel.Core.Binding;
 using Torlerel.Core.Resources;
+using Torlerel.Core.Styles;
 namespace App
 {
     public partial class MainWindow : Window
@@ -34,6 +35,8 @@ public static class Probe
         var style = panel.Style!;
         return string.Join(""|"", window.Text, window.Resources[""Gap""]!.GetType().Name,
             style.TargetType!.Name + "":"" + style.Setters[0].Property + ""="" + style.Setters[0].Value,
+            ((Trigger)style.Triggers[0]).Property + ""="" + ((Trigger)style.Triggers[0]).Value + "":"" + ((Trigger)style.Triggers[0]).Setters[0].Value,
+            ((DataTrigger)style.Triggers[1]).Path + ""="" + ((DataTrigger)style.Triggers[1]).Value,
             GridPanel.GetRow(window.Ok), window.Ok.BackColor.Name, BindingOperations.GetBindings(window.Ok)[Control.TextProperty].Path,
             ResourceLookup.GetReferences(window.Ok)[Control.TagProperty], panel.Controls[1].Text, window.Clicks);
     }
@@ -42,7 +45,12 @@ public static class Probe
         xmlns:s=""clr-namespace:Torlerel.Core.Styles"" x:Class=""App.MainWindow"" Text=""Main"">
   <Window.Resources><x:Double x:Key=""Gap"">8</x:Double></Window.Resources>
   <GridPanel>
-    <GridPanel.Style><s:Style TargetType=""Button""><s:Style.Setters><s:Setter Property=""Text"" Value=""Styled"" /></s:Style.Setters></s:Style></GridPanel.Style>
+    <GridPanel.Style><s:Style TargetType=""Button""><s:Style.Setters><s:Setter Property=""Text"" Value=""Styled"" /></s:Style.Setters>
+      <s:Style.Triggers>
+        <s:Trigger Property=""Enabled"" Value=""False""><s:Trigger.Setters><s:Setter Property=""Text"" Value=""off"" /></s:Trigger.Setters></s:Trigger>
+        <s:DataTrigger Path=""Counter"" Value=""3"" />
+      </s:Style.Triggers>
+    </s:Style></GridPanel.Style>
     <Button x:Name=""okButton"" Click=""OnClick"" GridPanel.Row=""2"" BackColor=""Red"" Text=""{Binding Title, Mode=OneWay}"" Tag=""{DynamicResource Gap}"" />
     <Label>Ok</Label>
   </GridPanel>
@@ -53,7 +61,7 @@ public static class Probe
         Assert.Empty(run.Diagnostics);
         Assert.Empty(run.CompileErrors);
         Assert.Contains("private global::Torlerel.Controls.Button okButton = null!;", run.Source);
-        Assert.Equal("Main|Double|Button:Text=Styled|2|Red|Title|DynamicResource Gap|Ok|1", run.RunProbe());
+        Assert.Equal("Main|Double|Button:Text=Styled|Enabled=False:off|Counter=3|2|Red|Title|DynamicResource Gap|Ok|1", run.RunProbe());
     }
 
     [Fact]
@@ -102,12 +110,20 @@ public static class Probe
     public void ScriptableGenerator_InvokesMethodsWithJson()
     {
         const string source = @"
+using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json.Nodes;
 using Torlerel.Controls;
 using Torlerel.Core.Scripting;
 namespace App
 {
-    [Scriptable] public class Calculator { public int Add(int a, int b) => a + b; }
+    public enum Shade { Light, Dark }
+    [Scriptable] public class Calculator
+    {
+        public int Add(int a, int b) => a + b;
+        public Shade Flip(bool invert, double scale, Shade shade) => invert && scale > 0 ? (Shade)(1 - (int)shade) : shade;
+        public int[] Doubled(List<int> values) => values.Select(value => value * 2).ToArray();
+    }
     public class Echo { public Item Mirror(Item item) => item; }
     public class Item { public string? Name { get; set; } public int Count { get; set; } }
     public static class Pages
@@ -122,7 +138,9 @@ public static class Probe
     {
         var sum = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Add"", JsonNode.Parse(""[2,3]"")!.AsArray()).Result;
         var echo = ScriptableTypeRegistry.InvokeAsync(new App.Echo(), ""Mirror"", JsonNode.Parse(""[{\""Name\"":\""a\"",\""Count\"":2}]"")!.AsArray()).Result;
-        return sum!.ToJsonString() + ""|"" + echo!.ToJsonString();
+        var flip = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Flip"", JsonNode.Parse(""[true,0.5,1]"")!.AsArray()).Result;
+        var doubled = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Doubled"", JsonNode.Parse(""[[1,2,3]]"")!.AsArray()).Result;
+        return sum!.ToJsonString() + ""|"" + echo!.ToJsonString() + ""|"" + flip!.ToJsonString() + ""|"" + doubled!.ToJsonString();
     }
 }";
 
@@ -130,9 +148,9 @@ public static class Probe
 
         var warning = Assert.Single(run.Diagnostics);
         Assert.Equal("TORLEREL0002", warning.Id);
-        Assert.Equal(13, warning.Location.GetLineSpan().StartLinePosition.Line + 1);
+        Assert.Equal(21, warning.Location.GetLineSpan().StartLinePosition.Line + 1);
         Assert.Empty(run.CompileErrors);
-        Assert.Equal("5|{\"Name\":\"a\",\"Count\":2}", run.RunProbe());
+        Assert.Equal("5|{\"Name\":\"a\",\"Count\":2}|0|[2,4,6]", run.RunProbe());
     }
 
     [Fact]
@@ -145,6 +163,7 @@ namespace App
     public class CarriedTokenOverrides { }
     public class ListedTokenOverrides { }
     public class LooseTokenOverrides { }
+    public class NullableTokenOverrides { }
 }
 namespace Torlerel
 {
@@ -152,6 +171,7 @@ namespace Torlerel
     {
         public App.CarriedTokenOverrides Carried { get; set; } = new App.CarriedTokenOverrides();
         public List<App.ListedTokenOverrides> Listed { get; set; } = new List<App.ListedTokenOverrides>();
+        public App.NullableTokenOverrides? Nullable { get; set; }
     }
 }";
 
