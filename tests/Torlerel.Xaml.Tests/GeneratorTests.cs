@@ -33,10 +33,11 @@ public static class Probe
         window.Ok.PerformClick();
         var panel = window.Controls[0];
         var style = panel.Style!;
+        var trigger = (Trigger)style.Triggers[0];
+        var dataTrigger = (DataTrigger)style.Triggers[1];
         return string.Join(""|"", window.Text, window.Resources[""Gap""]!.GetType().Name,
             style.TargetType!.Name + "":"" + style.Setters[0].Property + ""="" + style.Setters[0].Value,
-            ((Trigger)style.Triggers[0]).Property + ""="" + ((Trigger)style.Triggers[0]).Value + "":"" + ((Trigger)style.Triggers[0]).Setters[0].Value,
-            ((DataTrigger)style.Triggers[1]).Path + ""="" + ((DataTrigger)style.Triggers[1]).Value,
+            trigger.Property + ""="" + trigger.Value + "":"" + trigger.Setters[0].Value, dataTrigger.Path + ""="" + dataTrigger.Value,
             GridPanel.GetRow(window.Ok), window.Ok.BackColor.Name, BindingOperations.GetBindings(window.Ok)[Control.TextProperty].Path,
             ResourceLookup.GetReferences(window.Ok)[Control.TagProperty], panel.Controls[1].Text, window.Clicks);
     }
