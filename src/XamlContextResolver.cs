@@ -71,10 +71,21 @@ namespace Torlerel.Xaml
             {
                 return false;
             }
-            // Only the last '{' matters: for "{A}{B" the last brace is unclosed, so this returns
-            // true; for "{Binding X}" it returns false.
-            int lastOpenBrace = valuePrefix.LastIndexOf('{');
-            return lastOpenBrace >= 0 && valuePrefix.IndexOf('}', lastOpenBrace) < 0;
+            // Braces are counted, so a closed nested extension such as "{Binding X, Converter={A}, "
+            // leaves the outer one open; "{A}{B" is open too, and "{Binding X}" is not.
+            int depth = 0;
+            foreach (char c in valuePrefix)
+            {
+                if (c == '{')
+                {
+                    depth++;
+                }
+                else if (c == '}' && depth > 0)
+                {
+                    depth--;
+                }
+            }
+            return depth > 0;
         }
     }
 }

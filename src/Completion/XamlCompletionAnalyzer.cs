@@ -89,7 +89,20 @@ namespace Torlerel.Xaml.Completion
                 switch (state)
                 {
                     case ScanState.Text:
-                        if (c == '<')
+                        // A comment is passed over whole: a quote inside it, as in "don't", would
+                        // otherwise open an attribute value that never closes. A cursor inside it
+                        // has no context.
+                        if (c == '<' && string.CompareOrdinal(text, i, "<!--", 0, 4) == 0)
+                        {
+                            int commentEnd = text.IndexOf("-->", i + 4, StringComparison.Ordinal);
+                            if (commentEnd < 0 || commentEnd + 3 > offset)
+                            {
+                                return CreateNone(namespaces);
+                            }
+
+                            i = commentEnd + 2;
+                        }
+                        else if (c == '<')
                         {
                             state = ScanState.Tag;
                             tagStart = i;

@@ -133,6 +133,7 @@ public sealed class InitializeComponentEmitter
 
         _body!.Append(BodyIndent).Append("// ---- 窗体自身属性 ----").AppendLine();
         EmitPropertyAssignments(root, rootType, "this");
+        EmitEventSubscriptions(root, rootType, "this");
         _body.Append(BodyIndent).Append("// ---- 子控件 ----").AppendLine();
         EmitChildren(root, "this", rootType);
         EmitPendingResources();

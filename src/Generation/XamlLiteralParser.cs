@@ -86,15 +86,15 @@ namespace Torlerel.Xaml.Generation
             }
 
             string text = value.Trim();
-            // Any text not starting with '#' counts as a name, so this branch always succeeds; a
-            // misspelt name is not rejected here and reaches the generated code as a FromName
-            // call.
+            // Any text not starting with '#' is read as a name, and only a known color name
+            // succeeds: an empty or misspelt name gives a color with no value, while every known
+            // color, Transparent included, has a nonzero ARGB value.
             if (!text.StartsWith("#", StringComparison.Ordinal))
             {
                 // 非十六进制色值一律按命名颜色处理。
                 isNamed = true;
                 color = Color.FromName(text);
-                return true;
+                return color.ToArgb() != 0;
             }
 
             // The hex part is "#" removed, so "#FF0000" gives "FF0000" and "#80FF0000" gives

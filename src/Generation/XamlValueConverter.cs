@@ -274,8 +274,8 @@ namespace Torlerel.Xaml.Generation
 
             if (isNamed)
             {
-                // The trimmed source text is written, not the parsed Color, so the name check
-                // happens when the generated code runs.
+                // The trimmed source text is written, not the parsed Color, so the generated code
+                // names the color as the markup does.
                 expression = "global::System.Drawing.Color.FromName(" + ToStringLiteral(value.Trim()) + ")";
                 return true;
             }

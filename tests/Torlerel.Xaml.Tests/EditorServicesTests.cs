@@ -15,8 +15,8 @@ public class EditorServicesTests
         "    xmlns:c=\"clr-namespace:Torlerel.Controls\" x:Class=\"App.MainWindow\">\n" +
         "  <Window.Resources><x:String x:Key=\"Accent\">a</x:String></Window.Resources>\n" +
         "  <Button Click=\"OnSave\" Anchor=\"Top\" Text=\"{StaticResource Accent}\" Tag=\"{Binding Name}\" />\n" +
-        "  <c:Slider Value=\"1\" Tag=\"{DynamicResource Missing}\" />\n" +
-        "  <Label>hello</Label>\n" +
+        "  <c:Slider Value=\"1\" Tag=\"{DynamicResource Missing}\" Text=\"{Binding Name, Converter={StaticResource Accent}, Mode=OneWay}\" />\n" +
+        "  <!-- it's a label --><Label>hello</Label>\n" +
         "</Window>";
 
     private static readonly IXamlTypeSystem TypeSystem = new RoslynXamlTypeSystem(TestCompilation.Create(TestCompilation.StubSources.Append(@"
@@ -114,6 +114,7 @@ namespace App
     public void Analyze_IsNoneInTextInAFinishedAttributeAndOutOfRange()
     {
         Assert.Equal(XamlCompletionKind.None, Analyze("hello", 2).Kind);
+        Assert.Equal(XamlCompletionKind.None, Analyze("it's", 2).Kind);
         Assert.Equal(XamlCompletionKind.None, Analyze("\" Anchor", 1).Kind);
         Assert.Equal(XamlCompletionKind.None, XamlCompletionAnalyzer.Analyze(Markup, 99, 1).Kind);
         Assert.Equal(XamlCompletionKind.None, XamlCompletionAnalyzer.Analyze(Markup, 0, 1).Kind);
@@ -156,6 +157,7 @@ namespace App
     public void Hover_IsNullInsideAnOpenMarkupExtensionAndInText()
     {
         Assert.Null(Hover("Name}", 1));
+        Assert.Null(Hover("Mode=", 1));
         Assert.Null(Hover("hello", 2));
     }
 

@@ -22,6 +22,7 @@ namespace App
         public MainWindow() { InitializeComponent(); }
         public int Clicks;
         public Button Ok => okButton;
+        public void RaiseClick() { OnClick(EventArgs.Empty); }
         private void OnClick(object? sender, EventArgs e) { Clicks++; }
     }
 }
@@ -31,6 +32,7 @@ public static class Probe
     {
         var window = new App.MainWindow();
         window.Ok.PerformClick();
+        window.RaiseClick();
         var panel = window.Controls[0];
         var style = panel.Style!;
         var trigger = (Trigger)style.Triggers[0];
@@ -43,7 +45,7 @@ public static class Probe
     }
 }";
         const string markup = @"<Window xmlns=""clr-namespace:Torlerel.Controls"" xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml""
-        xmlns:s=""clr-namespace:Torlerel.Core.Styles"" x:Class=""App.MainWindow"" Text=""Main"">
+        xmlns:s=""clr-namespace:Torlerel.Core.Styles"" x:Class=""App.MainWindow"" Text=""Main"" Click=""OnClick"">
   <Window.Resources><x:Double x:Key=""Gap"">8</x:Double></Window.Resources>
   <GridPanel>
     <GridPanel.Style><s:Style TargetType=""Button""><s:Style.Setters><s:Setter Property=""Text"" Value=""Styled"" /></s:Style.Setters>
@@ -62,7 +64,7 @@ public static class Probe
         Assert.Empty(run.Diagnostics);
         Assert.Empty(run.CompileErrors);
         Assert.Contains("private global::Torlerel.Controls.Button okButton = null!;", run.Source);
-        Assert.Equal("Main|Double|Button:Text=Styled|Enabled=False:off|Counter=3|2|Red|Title|DynamicResource Gap|Ok|1", run.RunProbe());
+        Assert.Equal("Main|Double|Button:Text=Styled|Enabled=False:off|Counter=3|2|Red|Title|DynamicResource Gap|Ok|2", run.RunProbe());
     }
 
     [Fact]
