@@ -200,19 +200,14 @@ namespace Torlerel.Xaml.SourceGenerator
                 return false;
             }
 
-            // 开放泛型定义的类型参数在编译期不可知，无法登记强类型访问器。
+            // 开放泛型定义的类型参数在编译期不可知，无法登记强类型访问器；
+            // 仅登记本程序集内可访问的类型，包含类型也须可访问。
             for (INamedTypeSymbol? current = type; current is not null; current = current.ContainingType)
             {
-                if (current.TypeParameters.Length > 0)
+                if (current.TypeParameters.Length > 0 || !IsAccessibleInAssembly(current.DeclaredAccessibility))
                 {
                     return false;
                 }
-            }
-
-            // 仅登记本程序集内可访问的类型。
-            if (!IsAccessibleInAssembly(type.DeclaredAccessibility))
-            {
-                return false;
             }
 
             // 至少一个可读公共实例属性才登记。
@@ -276,9 +271,11 @@ namespace Torlerel.Xaml.SourceGenerator
                     continue;
                 }
 
+                // 结构体实例按值传入登记的 setter，写入只落在副本上，因此结构体属性登记为只读。
                 bool hasPublicSetter = property.SetMethod is not null
                     && property.SetMethod.DeclaredAccessibility == Accessibility.Public
-                    && !property.SetMethod.IsInitOnly;
+                    && !property.SetMethod.IsInitOnly
+                    && !type.IsValueType;
 
                 result.Add(new BindableProperty(
                     property.Name,
@@ -313,7 +310,8 @@ namespace Torlerel.Xaml.SourceGenerator
                     return false;
                 }
 
-                if (!IsAccessibleInAssembly(named.DeclaredAccessibility))
+                if (!IsAccessibleInAssembly(named.DeclaredAccessibility)
+                    || (named.ContainingType is not null && !IsUsablePropertyType(named.ContainingType)))
                 {
                     return false;
                 }
@@ -416,6 +414,15 @@ namespace Torlerel.Xaml.SourceGenerator
                 || type.IsStatic)
             {
                 return false;
+            }
+
+            // required 成员须在对象初始化器中赋值，无参工厂给不出它们的值。
+            for (INamedTypeSymbol? current = type; current is not null; current = current.BaseType)
+            {
+                if (current.GetMembers().Any(member => member is IPropertySymbol { IsRequired: true } or IFieldSymbol { IsRequired: true }))
+                {
+                    return false;
+                }
             }
 
             foreach (IMethodSymbol constructor in type.InstanceConstructors)
@@ -533,7 +540,7 @@ namespace Torlerel.Xaml.SourceGenerator
 
             for (INamedTypeSymbol? current = type; current is not null; current = current.ContainingType)
             {
-                if (current.TypeParameters.Length > 0)
+                if (current.TypeParameters.Length > 0 || !IsAccessibleInAssembly(current.DeclaredAccessibility))
                 {
                     isAccessible = false;
                     break;

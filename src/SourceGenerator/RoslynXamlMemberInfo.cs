@@ -103,7 +103,8 @@ namespace Torlerel.Xaml.SourceGenerator
                 {
                     // Uses the same rule as the member filter in RoslynXamlTypeInfo.GetMembers, so
                     // that every listed property or field reports as writable.
-                    return property.SetMethod != null && !property.SetMethod.IsInitOnly;
+                    return property.SetMethod != null && !property.SetMethod.IsInitOnly &&
+                           property.SetMethod.DeclaredAccessibility == property.DeclaredAccessibility;
                 }
 
                 if (Symbol is IFieldSymbol field)

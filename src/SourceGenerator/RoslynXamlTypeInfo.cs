@@ -177,8 +177,8 @@ namespace Torlerel.Xaml.SourceGenerator
             get
             {
                 // Walks the base chain because an indexer declared on an ancestor also counts.
-                // Only a public indexer with a setter qualifies, since the markup needs to assign
-                // through it.
+                // Only a public indexer with a public setter qualifies, since the markup needs to
+                // assign through it.
                 if (!_hasPublicIndexer.HasValue)
                 {
                     bool result = false;
@@ -190,6 +190,7 @@ namespace Torlerel.Xaml.SourceGenerator
                             if (member is IPropertySymbol property &&
                                 property.IsIndexer &&
                                 property.SetMethod != null &&
+                                property.SetMethod.DeclaredAccessibility == Accessibility.Public &&
                                 property.DeclaredAccessibility == Accessibility.Public)
                             {
                                 result = true;
@@ -310,9 +311,11 @@ namespace Torlerel.Xaml.SourceGenerator
 
                     if (member is IPropertySymbol property)
                     {
-                        // Indexers and init-only setters are excluded because neither can be
+                        // Indexers, init-only setters and setters narrowed by their own modifier
+                        // (private set, protected set) are excluded because none of them can be
                         // assigned from a markup attribute after construction.
-                        if (!property.IsIndexer && property.SetMethod != null && !property.SetMethod.IsInitOnly)
+                        if (!property.IsIndexer && property.SetMethod != null && !property.SetMethod.IsInitOnly &&
+                            property.SetMethod.DeclaredAccessibility == property.DeclaredAccessibility)
                         {
                             values.Add(new RoslynXamlMemberInfo(property));
                         }

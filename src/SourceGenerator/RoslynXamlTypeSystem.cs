@@ -258,14 +258,14 @@ internal sealed class RoslynXamlTypeSystem : IXamlTypeSystem
         return current;
     }
 
-    private static bool IsAccessible(ISymbol member, bool includePrivate)
+    private bool IsAccessible(ISymbol member, bool includePrivate)
     {
-        // Internal and protected members count as reachable because the generated code is part of
-        // the same class, inside the same assembly.
+        // Protected members count as reachable because the generated code is part of the same
+        // class; internal ones only where their assembly gives this compilation access.
         return member.DeclaredAccessibility switch
         {
             Accessibility.Public => true,
-            Accessibility.Internal => true,
+            Accessibility.Internal => member.ContainingAssembly.GivesAccessTo(_compilation.Assembly),
             Accessibility.Protected => true,
             Accessibility.ProtectedOrInternal => true,
             Accessibility.Private => includePrivate,

@@ -247,13 +247,13 @@ namespace Torlerel.Xaml.SourceGenerator
 
             for (INamedTypeSymbol? current = type; current is not null; current = current.ContainingType)
             {
-                if (current.TypeParameters.Length > 0)
+                if (current.TypeParameters.Length > 0 || !IsAccessibleInAssembly(current.DeclaredAccessibility))
                 {
                     return false;
                 }
             }
 
-            return IsAccessibleInAssembly(type.DeclaredAccessibility);
+            return true;
         }
 
         private static bool IsAccessibleInAssembly(Accessibility accessibility)
@@ -328,19 +328,26 @@ namespace Torlerel.Xaml.SourceGenerator
         /// 收集可调用的公开实例方法。
         /// </summary>
         /// <remarks>
-        /// 任何 out/ref/params 形参都会令该方法整体不可登记。
+        /// 任何 out/ref/params 形参都会令该方法整体不可登记。基类声明的方法同样登记，被重写的只取最派生的一份。
         /// </remarks>
         private static List<IMethodSymbol> CollectPublicMethods(INamedTypeSymbol type)
         {
             List<IMethodSymbol> result = new List<IMethodSymbol>();
-            foreach (ISymbol member in type.GetMembers())
+            HashSet<IMethodSymbol> overridden = new HashSet<IMethodSymbol>(SymbolEqualityComparer.Default);
+            foreach (ISymbol member in GetMembersWithBases(type))
             {
                 if (member is not IMethodSymbol method)
                 {
                     continue;
                 }
 
-                if (method.IsStatic
+                if (method.OverriddenMethod is not null)
+                {
+                    overridden.Add(method.OverriddenMethod);
+                }
+
+                if (overridden.Contains(method)
+                    || method.IsStatic
                     || method.MethodKind != MethodKind.Ordinary
                     || method.DeclaredAccessibility != Accessibility.Public
                     || method.IsGenericMethod
@@ -369,6 +376,20 @@ namespace Torlerel.Xaml.SourceGenerator
             }
 
             return result;
+        }
+
+        /// <summary>类型自身及其基类（System.Object、System.ValueType 除外）声明的成员，派生类在前。</summary>
+        private static IEnumerable<ISymbol> GetMembersWithBases(ITypeSymbol type)
+        {
+            for (ITypeSymbol? current = type;
+                current is not null && current.SpecialType != SpecialType.System_Object && current.SpecialType != SpecialType.System_ValueType;
+                current = current.BaseType)
+            {
+                foreach (ISymbol member in current.GetMembers())
+                {
+                    yield return member;
+                }
+            }
         }
 
         /// <summary>收集类型 JSON 映射所需的去重上下文。</summary>
@@ -665,9 +686,18 @@ namespace Torlerel.Xaml.SourceGenerator
                 // 一维数组按长度分配后逐元素读入。
                 if (type is IArrayTypeSymbol array && array.Rank == 1)
                 {
-                    string elementDisplay = array.ElementType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+                    // 交错数组的长度写在最内层元素类型之后：元素为 int[] 时分配 new int[n][]。
+                    ITypeSymbol innermost = array.ElementType;
+                    string ranks = string.Empty;
+                    while (innermost is IArrayTypeSymbol inner)
+                    {
+                        ranks += "[" + new string(',', inner.Rank - 1) + "]";
+                        innermost = inner.ElementType;
+                    }
+
                     _methods.Append("            var arr = ").Append(CodecTypeName).AppendLine(".ReadArray(node);");
-                    _methods.Append("            var result = new ").Append(elementDisplay).AppendLine("[arr.Count];");
+                    _methods.Append("            var result = new ").Append(innermost.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat))
+                        .Append("[arr.Count]").Append(ranks).AppendLine(";");
                     _methods.AppendLine("            for (int i = 0; i < arr.Count; i++)");
                     _methods.AppendLine("            {");
                     _methods.Append("                result[i] = ").Append(GetReadMethod(array.ElementType)).AppendLine("(arr[i]);");
@@ -676,11 +706,21 @@ namespace Torlerel.Xaml.SourceGenerator
                     return;
                 }
 
-                // 接口声明的字典读为 Dictionary，其余构造其自身类型。
+                // 接口声明的字典读为 Dictionary，其余构造其自身类型：须可无参构造并有公开可写索引器，
+                // 只读或不可变字典不支持读入。
                 if (TryGetDictionaryTypes(type, out ITypeSymbol? dictionaryKeyType, out ITypeSymbol? dictionaryValueType)
                     && !(dictionaryKeyType is null)
                     && !(dictionaryValueType is null))
                 {
+                    if (type.TypeKind != TypeKind.Interface
+                        && !(type is INamedTypeSymbol namedDictionary
+                            && HasParameterlessConstructor(namedDictionary)
+                            && GetMembersWithBases(type).Any(member => member is IPropertySymbol { IsIndexer: true, DeclaredAccessibility: Accessibility.Public, SetMethod.DeclaredAccessibility: Accessibility.Public })))
+                    {
+                        AppendUnsupportedReadBody(typeName);
+                        return;
+                    }
+
                     string keyReader = BuildDictionaryKeyReadExpression(dictionaryKeyType);
                     _methods.Append("            var obj = ").Append(CodecTypeName).AppendLine(".ReadObject(node);");
                     if (type.TypeKind == TypeKind.Interface)
@@ -705,7 +745,7 @@ namespace Torlerel.Xaml.SourceGenerator
                 {
                     string elementDisplay = elementType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
 
-                    // 接口声明的集合读为 List<T>；具体集合须可无参构造并实现 ICollection<T>，否则不支持。
+                    // 接口声明的集合读为 List<T>（ISet / IReadOnlySet 读为 HashSet<T>）；具体集合须可无参构造并实现 ICollection<T>，否则不支持。
                     bool readAsList = type.TypeKind == TypeKind.Interface;
                     bool canFill = !readAsList
                         && type is INamedTypeSymbol namedCollection
@@ -721,7 +761,8 @@ namespace Torlerel.Xaml.SourceGenerator
                     _methods.Append("            var arr = ").Append(CodecTypeName).AppendLine(".ReadArray(node);");
                     if (readAsList)
                     {
-                        _methods.Append("            var result = new global::System.Collections.Generic.List<").Append(elementDisplay).AppendLine(">(arr.Count);");
+                        bool isSet = MatchesGenericInterface(type.OriginalDefinition, "ISet") || MatchesGenericInterface(type.OriginalDefinition, "IReadOnlySet");
+                        _methods.Append("            var result = new global::System.Collections.Generic.").Append(isSet ? "HashSet<" : "List<").Append(elementDisplay).AppendLine(">(arr.Count);");
                     }
                     else
                     {
@@ -750,10 +791,30 @@ namespace Torlerel.Xaml.SourceGenerator
                     if (readableProperties.Count > 0 && type is INamedTypeSymbol namedType && HasParameterlessConstructor(namedType))
                     {
                         _methods.Append("            var obj = ").Append(CodecTypeName).AppendLine(".ReadObject(node);");
-                        _methods.Append("            var result = new ").Append(typeName).AppendLine("();");
+                        _methods.Append("            var result = new ").Append(typeName).Append("()");
+
+                        // required 成员须在对象初始化器中赋值，否则构造表达式无法编译。
+                        HashSet<string> requiredNames = new HashSet<string>(StringComparer.Ordinal);
+                        foreach (ISymbol member in GetMembersWithBases(type))
+                        {
+                            ITypeSymbol? requiredType = member is IPropertySymbol { IsRequired: true } requiredProperty ? requiredProperty.Type
+                                : member is IFieldSymbol { IsRequired: true } requiredField ? requiredField.Type : null;
+                            if (requiredType is not null && requiredNames.Add(member.Name))
+                            {
+                                _methods.Append(requiredNames.Count == 1 ? " { " : ", ").Append(member.Name).Append(" = ")
+                                    .Append(GetReadMethod(requiredType)).Append("(obj[").Append(SymbolDisplay.FormatLiteral(member.Name, true)).Append("])");
+                            }
+                        }
+
+                        _methods.AppendLine(requiredNames.Count > 0 ? " };" : ";");
                         for (int i = 0; i < readableProperties.Count; i++)
                         {
                             IPropertySymbol property = readableProperties[i];
+                            if (requiredNames.Contains(property.Name))
+                            {
+                                continue;
+                            }
+
                             string key = SymbolDisplay.FormatLiteral(property.Name, true);
                             _methods.Append("            if (obj.ContainsKey(").Append(key).AppendLine("))");
                             _methods.AppendLine("            {");
@@ -786,9 +847,11 @@ namespace Torlerel.Xaml.SourceGenerator
             private static List<IPropertySymbol> CollectSettableOrReadableProperties(ITypeSymbol type, bool requireSetter)
             {
                 List<IPropertySymbol> result = new List<IPropertySymbol>();
-                foreach (ISymbol member in type.GetMembers())
+                // 基类声明的属性同样读写；同名属性（重写或隐藏）只取最派生的一份。
+                HashSet<string> names = new HashSet<string>(StringComparer.Ordinal);
+                foreach (ISymbol member in GetMembersWithBases(type))
                 {
-                    if (member is not IPropertySymbol property || property.IsStatic || property.IsIndexer)
+                    if (member is not IPropertySymbol property || property.IsStatic || property.IsIndexer || !names.Add(property.Name))
                     {
                         continue;
                     }
@@ -991,7 +1054,14 @@ namespace Torlerel.Xaml.SourceGenerator
             private static bool TryGetScalarWrite(ITypeSymbol type, out string? expression)
             {
                 expression = null;
-                // 标量统一交给 JsonValue.Create 写出。
+                // JsonValue.Create 没有 TimeSpan 重载，会落到依赖反射的泛型重载；按不变格式写成文本，与读入一致。
+                if (IsSystemType(type, "System", "TimeSpan"))
+                {
+                    expression = "global::System.Text.Json.Nodes.JsonValue.Create(value.ToString(\"c\", global::System.Globalization.CultureInfo.InvariantCulture))";
+                    return true;
+                }
+
+                // 其余标量统一交给 JsonValue.Create 写出。
                 if (IsScalar(type))
                 {
                     expression = "global::System.Text.Json.Nodes.JsonValue.Create(value)";

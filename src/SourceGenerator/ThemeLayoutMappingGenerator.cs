@@ -160,20 +160,20 @@ public sealed class ThemeLayoutMappingGenerator : IIncrementalGenerator
     }
 
     /// <summary>
-    /// 判断类型能否在生成源中被引用：类型及其包含类型均非泛型，且访问级别允许本程序集访问。
+    /// 判断类型能否在生成源中被引用：类型及其包含类型均非泛型，且访问级别均允许本程序集访问。
     /// 描述符字段类型取全限定引用名，泛型无法写具体类型引用，因此一并跳过。
     /// </summary>
     private static bool IsWritableType(INamedTypeSymbol type)
     {
         for (INamedTypeSymbol? current = type; current is not null; current = current.ContainingType)
         {
-            if (current.TypeParameters.Length > 0)
+            if (current.TypeParameters.Length > 0 || !IsAccessibleInAssembly(current.DeclaredAccessibility))
             {
                 return false;
             }
         }
 
-        return IsAccessibleInAssembly(type.DeclaredAccessibility);
+        return true;
     }
 
     /// <summary>
@@ -239,7 +239,7 @@ public sealed class ThemeLayoutMappingGenerator : IIncrementalGenerator
         }
 
         string typeName = type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
-        string sanitizedName = Sanitize(type.Name);
+        string sanitizedName = Sanitize(type.ToDisplayString());
         builder.Append("            // 布局属性来源：");
         builder.AppendLine(type.ToDisplayString());
         builder.Append("            global::Torlerel.ThemeLayoutPropertyRegistry.RegisterLayout(typeof(");
@@ -280,7 +280,7 @@ public sealed class ThemeLayoutMappingGenerator : IIncrementalGenerator
         }
 
         string typeName = type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
-        string sanitizedName = Sanitize(type.Name);
+        string sanitizedName = Sanitize(type.ToDisplayString());
 
         for (int index = 0; index < properties.Count; index++)
         {
@@ -407,7 +407,8 @@ public sealed class ThemeLayoutMappingGenerator : IIncrementalGenerator
         {
             if (named.IsAnonymousType
                 || named.IsRefLikeType
-                || !IsAccessibleInAssembly(named.DeclaredAccessibility))
+                || !IsAccessibleInAssembly(named.DeclaredAccessibility)
+                || (named.ContainingType is not null && !IsUsableType(named.ContainingType)))
             {
                 return false;
             }

@@ -36,6 +36,7 @@ public sealed class XamlGenerator : IIncrementalGenerator
 
     private static void Execute(SourceProductionContext context, Compilation compilation, System.Collections.Immutable.ImmutableArray<AdditionalText> files)
     {
+        var hintNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in files)
         {
             var sourceText = file.GetText(context.CancellationToken);
@@ -45,11 +46,11 @@ public sealed class XamlGenerator : IIncrementalGenerator
                 continue;
             }
 
-            ExecuteSingle(context, compilation, file.Path, sourceText);
+            ExecuteSingle(context, compilation, file.Path, sourceText, hintNames);
         }
     }
 
-    private static void ExecuteSingle(SourceProductionContext context, Compilation compilation, string filePath, SourceText sourceText)
+    private static void ExecuteSingle(SourceProductionContext context, Compilation compilation, string filePath, SourceText sourceText, HashSet<string> hintNames)
     {
         XamlObjectNode root;
 
@@ -105,8 +106,16 @@ public sealed class XamlGenerator : IIncrementalGenerator
             return;
         }
 
+        // AddSource throws on a hint name already used, which two files of one class, or class
+        // names that differ only in punctuation or case, would give; a number keeps each apart.
+        var hintName = BuildHintName(className);
+        for (var index = 2; !hintNames.Add(hintName); index++)
+        {
+            hintName = BuildHintName(className + "_" + index);
+        }
+
         context.AddSource(
-            BuildHintName(className),
+            hintName,
             SourceText.From(result.Source, Encoding.UTF8));
     }
 

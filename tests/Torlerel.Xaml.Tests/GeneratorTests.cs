@@ -68,6 +68,20 @@ public static class Probe
     }
 
     [Fact]
+    public void XamlGenerator_GeneratesEachClassWhoseNameDiffersOnlyInPunctuation()
+    {
+        const string source = "namespace App { public partial class My_View : Torlerel.Controls.Window { } }\n" +
+            "namespace App.My { public partial class View : Torlerel.Controls.Window { } }";
+        const string root = "<Window xmlns=\"clr-namespace:Torlerel.Controls\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" x:Class=\"App.";
+
+        var run = TestCompilation.Run(new XamlGenerator(), source, ("A.mxaml", root + "My_View\" />"), ("B.mxaml", root + "My.View\" />"));
+
+        Assert.Empty(run.Diagnostics);
+        Assert.Contains("partial class My_View", run.Source);
+        Assert.Contains("partial class View", run.Source);
+    }
+
+    [Fact]
     public void BindingAccessorGenerator_RegistersAccessorsAtModuleLoad()
     {
         const string source = @"
@@ -84,6 +98,8 @@ namespace App
         public string Id => ""p1"";
     }
     [TypeConverter(typeof(UpperConverter))] public struct Code { public int Value { get; set; } }
+    public class Outer { private class Hidden { public class Model { public int Value { get; set; } } } }
+    public class Note { public required string Text { get; set; } }
     public class UpperConverter : TypeConverter
     {
         public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object value) => ((string)value).ToUpperInvariant();
@@ -97,6 +113,7 @@ public static class Probe
         PropertyAccessorRegistry.SetValue(person, ""Name"", ""Ada"");
         return string.Join(""|"", PropertyAccessorRegistry.GetValue(person, ""Name""), PropertyAccessorRegistry.GetValue(person, ""Id""),
             string.Join("","", PropertyAccessorRegistry.GetPropertyMetadata(typeof(App.Person)).Select(entry => entry.Name + (entry.IsWritable ? ""+"" : ""-""))),
+            string.Join("","", PropertyAccessorRegistry.GetPropertyMetadata(typeof(App.Code)).Select(entry => entry.Name + (entry.IsWritable ? ""+"" : ""-""))),
             PropertyAccessorRegistry.GetConverter(typeof(string), ""Nick"")!.ConvertFrom(""ada""),
             PropertyAccessorRegistry.GetConverter(typeof(App.Code), null)!.ConvertFrom(""x""),
             PropertyAccessorRegistry.GetDependencyProperty(typeof(Torlerel.Controls.Control), ""TextProperty"")!.Name);
@@ -106,7 +123,7 @@ public static class Probe
         var run = TestCompilation.Run(new BindingAccessorGenerator(), source);
 
         Assert.Empty(run.CompileErrors);
-        Assert.Equal("Ada|p1|Name+,Nick+,Id-|ADA|X|Text", run.RunProbe());
+        Assert.Equal("Ada|p1|Name+,Nick+,Id-|Value-|ADA|X|Text", run.RunProbe());
     }
 
     [Fact]
@@ -114,6 +131,7 @@ public static class Probe
     {
         const string source = @"
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Torlerel.Controls;
@@ -121,14 +139,18 @@ using Torlerel.Core.Scripting;
 namespace App
 {
     public enum Shade { Light, Dark }
-    [Scriptable] public class Calculator
+    public class Arithmetic { public int Add(int a, int b) => a + b; }
+    [Scriptable] public class Calculator : Arithmetic
     {
-        public int Add(int a, int b) => a + b;
         public Shade Flip(bool invert, double scale, Shade shade) => invert && scale > 0 ? (Shade)(1 - (int)shade) : shade;
         public int[] Doubled(List<int> values) => values.Select(value => value * 2).ToArray();
+        public int[][] Rows(int[][] rows) => rows;
+        public int Distinct(ISet<int> values) => values.Count;
+        public ReadOnlyDictionary<string, int> Counts() => new ReadOnlyDictionary<string, int>(new Dictionary<string, int> { [""a""] = 1 });
     }
     public class Echo { public Item Mirror(Item item) => item; }
-    public class Item { public string? Name { get; set; } public int Count { get; set; } }
+    public class Named { public string? Name { get; set; } }
+    public class Item : Named { public required int Count { get; set; } }
     public static class Pages
     {
         public static void Open(WebView view) => view.RegisterScriptableObject(new Echo());
@@ -143,7 +165,9 @@ public static class Probe
         var echo = ScriptableTypeRegistry.InvokeAsync(new App.Echo(), ""Mirror"", JsonNode.Parse(""[{\""Name\"":\""a\"",\""Count\"":2}]"")!.AsArray()).Result;
         var flip = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Flip"", JsonNode.Parse(""[true,0.5,1]"")!.AsArray()).Result;
         var doubled = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Doubled"", JsonNode.Parse(""[[1,2,3]]"")!.AsArray()).Result;
-        return sum!.ToJsonString() + ""|"" + echo!.ToJsonString() + ""|"" + flip!.ToJsonString() + ""|"" + doubled!.ToJsonString();
+        var rows = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Rows"", JsonNode.Parse(""[[[1],[2,3]]]"")!.AsArray()).Result;
+        var distinct = ScriptableTypeRegistry.InvokeAsync(new App.Calculator(), ""Distinct"", JsonNode.Parse(""[[1,2,2]]"")!.AsArray()).Result;
+        return sum!.ToJsonString() + ""|"" + echo!.ToJsonString() + ""|"" + flip!.ToJsonString() + ""|"" + doubled!.ToJsonString() + ""|"" + rows!.ToJsonString() + ""|"" + distinct!.ToJsonString();
     }
 }";
 
@@ -151,9 +175,9 @@ public static class Probe
 
         var warning = Assert.Single(run.Diagnostics);
         Assert.Equal("TORLEREL0002", warning.Id);
-        Assert.Equal(21, warning.Location.GetLineSpan().StartLinePosition.Line + 1);
+        Assert.Equal(26, warning.Location.GetLineSpan().StartLinePosition.Line + 1);
         Assert.Empty(run.CompileErrors);
-        Assert.Equal("5|{\"Name\":\"a\",\"Count\":2}|0|[2,4,6]", run.RunProbe());
+        Assert.Equal("5|{\"Count\":2,\"Name\":\"a\"}|0|[2,4,6]|[[1],[2,3]]|2", run.RunProbe());
     }
 
     [Fact]
@@ -193,6 +217,11 @@ using Torlerel;
 namespace App
 {
     public class CardStyle : TorlerelThemeStyle { public int Width { get; set; } public int Fixed => 1; }
+    public class Holder { private class Hidden { public class InnerStyle : TorlerelThemeStyle { public int Width { get; set; } } } }
+}
+namespace Other
+{
+    public class CardStyle : TorlerelThemeStyle { public int Width { get; set; } }
 }
 public static class Probe
 {

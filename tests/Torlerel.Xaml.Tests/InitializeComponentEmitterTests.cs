@@ -19,6 +19,7 @@ namespace App
     public class Host : Torlerel.Controls.Control
     {
         public string Label { get; set; } = """";
+        public string Secret { get; private set; } = """";
         public List<object> Items { get; } = new List<object>();
     }
 }";
@@ -58,6 +59,7 @@ namespace App
     [InlineData("<Button s:Text=\"a\" />", "MFX004")]
     [InlineData("<Button Widht=\"1\" />", "MFX006")]
     [InlineData("<Button Controls=\"x\" />", "MFX007")]
+    [InlineData("<local:Host Secret=\"x\" />", "MFX007")]
     [InlineData("<Button Enabled=\"maybe\" />", "MFX008")]
     [InlineData("<Button Click=\"Missing\" />", "MFX009")]
     [InlineData("<local:Plain><Button /></local:Plain>", "MFX011")]
