@@ -58,7 +58,7 @@ namespace Torlerel.Xaml
         /// </summary>
         public bool IsDirective
         {
-            get { return NamespaceUri == "http://schemas.microsoft.com/winfx/2006/xaml"; }
+            get { return NamespaceUri == XamlNamespaces.XamlLanguage; }
         }
     }
 }

@@ -42,7 +42,7 @@ namespace Torlerel.Xaml
         /// </summary>
         public bool IsXamlLanguage
         {
-            get { return NamespaceUri == "http://schemas.microsoft.com/winfx/2006/xaml"; }
+            get { return NamespaceUri == XamlNamespaces.XamlLanguage; }
         }
 
         /// <summary>

@@ -212,7 +212,7 @@ namespace Torlerel.Xaml.Completion
 
             // x:Class is mapped to a clr-namespace URI, so a class without a namespace part yields
             // no handlers.
-            IXamlTypeInfo classType = typeSystem.ResolveType("clr-namespace:" + namespaceName, typeName);
+            IXamlTypeInfo classType = typeSystem.ResolveType(XamlNamespaces.ClrNamespacePrefix + namespaceName, typeName);
             if (classType == null)
             {
                 return Array.Empty<XamlCompletionItem>();

@@ -507,7 +507,7 @@ public sealed class InitializeComponentEmitter
         {
             var @namespace = value.Substring(0, dot);
             var typeName = value.Substring(dot + 1);
-            resolved = _typeSystem.ResolveType("clr-namespace:" + @namespace, typeName);
+            resolved = _typeSystem.ResolveType(XamlNamespaces.ClrNamespacePrefix + @namespace, typeName);
         }
         else if (value.Length > 0 && !string.IsNullOrEmpty(defaultNamespaceUri))
         {

@@ -19,7 +19,7 @@ internal sealed class RoslynXamlTypeSystem : IXamlTypeSystem
     {
         // The XAML language namespace maps only to a fixed set of built-in types and never to
         // types declared in the compilation.
-        if (string.Equals(namespaceUri, "http://schemas.microsoft.com/winfx/2006/xaml", StringComparison.Ordinal))
+        if (string.Equals(namespaceUri, XamlNamespaces.XamlLanguage, StringComparison.Ordinal))
         {
             return ResolveXamlLanguageType(typeName);
         }
@@ -183,12 +183,12 @@ internal sealed class RoslynXamlTypeSystem : IXamlTypeSystem
         clrNamespace = null!;
         assemblyName = null!;
 
-        if (string.IsNullOrEmpty(namespaceUri) || !namespaceUri.StartsWith("clr-namespace:", StringComparison.Ordinal))
+        if (string.IsNullOrEmpty(namespaceUri) || !namespaceUri.StartsWith(XamlNamespaces.ClrNamespacePrefix, StringComparison.Ordinal))
         {
             return false;
         }
 
-        var value = namespaceUri.Substring("clr-namespace:".Length);
+        var value = namespaceUri.Substring(XamlNamespaces.ClrNamespacePrefix.Length);
         // Text after the first semicolon is read as the assembly only if it starts with
         // "assembly="; otherwise the assembly stays unset and every assembly is searched.
         var separatorIndex = value.IndexOf(';');
@@ -200,9 +200,9 @@ internal sealed class RoslynXamlTypeSystem : IXamlTypeSystem
 
         clrNamespace = value.Substring(0, separatorIndex);
         var assemblyPart = value.Substring(separatorIndex + 1);
-        if (assemblyPart.StartsWith("assembly=", StringComparison.Ordinal))
+        if (assemblyPart.StartsWith(XamlNamespaces.AssemblyKeyword, StringComparison.Ordinal))
         {
-            assemblyName = assemblyPart.Substring("assembly=".Length);
+            assemblyName = assemblyPart.Substring(XamlNamespaces.AssemblyKeyword.Length);
         }
 
         return true;
