@@ -82,11 +82,11 @@ public sealed class InitializeComponentEmitter
     private const string DependencyPropertyFieldSuffix = "Property";
 
     private readonly IXamlTypeSystem _typeSystem;
-    private readonly IXamlTypeInfo? _targetClass;
+    private readonly IXamlTypeInfo _targetClass;
     private readonly string _filePath;
-    private readonly StringBuilder? _fields = new();
-    private readonly StringBuilder? _body = new();
-    private readonly List<XamlDiagnostic>? _diagnostics = new();
+    private readonly StringBuilder _fields = new();
+    private readonly StringBuilder _body = new();
+    private readonly List<XamlDiagnostic> _diagnostics = new();
     private readonly List<PendingBinding> _pendingBindings = new();
     private readonly List<PendingStatement> _pendingResources = new();
 
@@ -127,11 +127,11 @@ public sealed class InitializeComponentEmitter
         if (!IsAssignableToTargetClass(rootType))
         {
             Report(XamlDiagnosticKind.RootTypeMismatch, root.Line, root.Column,
-                root.TypeName, _targetClass!.FullName);
+                root.TypeName, _targetClass.FullName);
             return BuildResult();
         }
 
-        _body!.Append(BodyIndent).Append("// ---- 窗体自身属性 ----").AppendLine();
+        _body.Append(BodyIndent).Append("// ---- 窗体自身属性 ----").AppendLine();
         EmitPropertyAssignments(root, rootType, "this");
         EmitEventSubscriptions(root, rootType, "this");
         _body.Append(BodyIndent).Append("// ---- 子控件 ----").AppendLine();
@@ -173,7 +173,7 @@ public sealed class InitializeComponentEmitter
         // 注释行标注控件：有 x:Name 时用其名，否则用类型名。
         var xNameAttribute = FindDirective(node, "Name");
         var commentName = !string.IsNullOrWhiteSpace(xNameAttribute?.Value) ? xNameAttribute!.Value : node.TypeName;
-        _body!.Append(BodyIndent).Append("// ").Append(commentName).AppendLine();
+        _body.Append(BodyIndent).Append("// ").Append(commentName).AppendLine();
 
         _body.Append(BodyIndent).Append(typedPrefix).Append(variableExpression)
             .Append(" = new ").Append(controlType.FullName).Append("();").AppendLine();
@@ -198,7 +198,7 @@ public sealed class InitializeComponentEmitter
         if (nameAttribute != null && !string.IsNullOrWhiteSpace(nameAttribute.Value))
         {
             var fieldName = nameAttribute.Value.Trim();
-            _fields!.Append(MemberIndent).Append("private ").Append(controlType.FullName).Append(' ')
+            _fields.Append(MemberIndent).Append("private ").Append(controlType.FullName).Append(' ')
                 .Append(fieldName).Append(" = null!;").AppendLine();
             return ("this." + fieldName, string.Empty);
         }
@@ -255,14 +255,14 @@ public sealed class InitializeComponentEmitter
             return false;
         }
 
-        var lastDot = attributeName.IndexOf('.');
-        if (lastDot <= 0 || lastDot >= attributeName.Length - 1)
+        var dot = attributeName.IndexOf('.');
+        if (dot <= 0 || dot >= attributeName.Length - 1)
         {
             return false;
         }
 
-        ownerTypeName = attributeName.Substring(0, lastDot);
-        memberName = attributeName.Substring(lastDot + 1);
+        ownerTypeName = attributeName.Substring(0, dot);
+        memberName = attributeName.Substring(dot + 1);
         return true;
     }
 
@@ -351,7 +351,7 @@ public sealed class InitializeComponentEmitter
         }
 
         // SetValue 声明在接口 <c>IDependencyObject</c> 上，须先转型为该接口再调用。
-        _body!.Append(BodyIndent)
+        _body.Append(BodyIndent)
             .Append('(')
             .Append('(').Append(DependencyObjectTypeName).Append(')')
             .Append(variableExpression)
@@ -482,7 +482,7 @@ public sealed class InitializeComponentEmitter
             return;
         }
 
-        _body!.Append(BodyIndent).Append(variableExpression).Append('.').Append(attribute.Name)
+        _body.Append(BodyIndent).Append(variableExpression).Append('.').Append(attribute.Name)
             .Append(" = ").Append(valueExpression).Append(';').AppendLine();
     }
 
@@ -699,8 +699,8 @@ public sealed class InitializeComponentEmitter
             }
         }
 
-        var constructor = path != null ? "new global::Torlerel.Core.Binding.Binding(" + XamlValueConverter.ToStringLiteral(path) + ")"
-            : "new global::Torlerel.Core.Binding.Binding()";
+        var constructor = path != null ? "new " + BindingTypeName + "(" + XamlValueConverter.ToStringLiteral(path) + ")"
+            : "new " + BindingTypeName + "()";
 
         expression = initializers.Length == 0
             ? constructor
@@ -761,8 +761,7 @@ public sealed class InitializeComponentEmitter
         string dependencyPropertyReference,
         string bindingExpression)
     {
-        var continuationIndent = TypeIndent;
-        var indentedExpression = bindingExpression.Replace("\n", "\n" + continuationIndent);
+        var indentedExpression = bindingExpression.Replace("\n", "\n" + TypeIndent);
 
         var builder = new StringBuilder();
         builder.Append(BindingOperationsTypeName).Append(".SetBinding(").Append('\n');
@@ -780,7 +779,7 @@ public sealed class InitializeComponentEmitter
             return;
         }
 
-        _body!.Append(BodyIndent).Append("// ---- 数据绑定（需等控件挂载到窗口后才能建立，故统一在此发射）----")
+        _body.Append(BodyIndent).Append("// ---- 数据绑定（需等控件挂载到窗口后才能建立，故统一在此发射）----")
             .AppendLine();
         for (var i = 0; i < _pendingBindings.Count; i++)
         {
@@ -798,7 +797,7 @@ public sealed class InitializeComponentEmitter
             return;
         }
 
-        _body!.Append(BodyIndent).Append("// ---- 资源引用（查找链依赖控件已挂载，故统一在此发射）----")
+        _body.Append(BodyIndent).Append("// ---- 资源引用（查找链依赖控件已挂载，故统一在此发射）----")
             .AppendLine();
         for (var i = 0; i < _pendingResources.Count; i++)
         {
@@ -976,7 +975,7 @@ public sealed class InitializeComponentEmitter
             return;
         }
 
-        _body!.Append(BodyIndent).Append(variableExpression).Append(".Text = ")
+        _body.Append(BodyIndent).Append(variableExpression).Append(".Text = ")
             .Append(XamlValueConverter.ToStringLiteral(builder.ToString())).Append(';').AppendLine();
     }
 
@@ -1007,11 +1006,11 @@ public sealed class InitializeComponentEmitter
             if (!HasEventHandler(handlerName))
             {
                 ReportAtValue(XamlDiagnosticKind.EventHandlerNotFound, attribute,
-                    _targetClass!.NamespaceQualifiedName, handlerName, attribute.Name);
+                    _targetClass.NamespaceQualifiedName, handlerName, attribute.Name);
                 continue;
             }
 
-            _body!.Append(BodyIndent).Append(variableExpression).Append('.').Append(attribute.Name)
+            _body.Append(BodyIndent).Append(variableExpression).Append('.').Append(attribute.Name)
                 .Append(" += this.").Append(handlerName).Append(';').AppendLine();
         }
     }
@@ -1180,7 +1179,7 @@ public sealed class InitializeComponentEmitter
                 continue;
             }
 
-            _body!.Append(BodyIndent).Append(targetExpression).Append('[')
+            _body.Append(BodyIndent).Append(targetExpression).Append('[')
                 .Append(XamlValueConverter.ToStringLiteral(keyAttribute.Value.Trim()))
                 .Append("] = ").Append(entryExpression).Append(';').AppendLine();
         }
@@ -1242,7 +1241,7 @@ public sealed class InitializeComponentEmitter
                 continue;
             }
 
-            _body!.Append(BodyIndent).Append(targetExpression).Append(".Add(")
+            _body.Append(BodyIndent).Append(targetExpression).Append(".Add(")
                 .Append(entryExpression).Append(");").AppendLine();
         }
     }
@@ -1270,7 +1269,7 @@ public sealed class InitializeComponentEmitter
         }
 
         var variableName = "__xaml" + _anonymousIndex++;
-        _body!.Append(BodyIndent).Append(type.FullName).Append(' ').Append(variableName)
+        _body.Append(BodyIndent).Append(type.FullName).Append(' ').Append(variableName)
             .Append(" = new ").Append(type.FullName).Append("();").AppendLine();
         EmitPropertyAssignments(node, type, variableName);
         EmitChildren(node, variableName, type);
@@ -1299,7 +1298,7 @@ public sealed class InitializeComponentEmitter
                 return;
             }
 
-            _body!.Append(BodyIndent).Append(targetExpression).Append(" = ").Append(literal).Append(';').AppendLine();
+            _body.Append(BodyIndent).Append(targetExpression).Append(" = ").Append(literal).Append(';').AppendLine();
             return;
         }
 
@@ -1330,7 +1329,7 @@ public sealed class InitializeComponentEmitter
             return;
         }
 
-        _body!.Append(BodyIndent).Append(targetExpression).Append(" = ").Append(valueExpression).Append(';')
+        _body.Append(BodyIndent).Append(targetExpression).Append(" = ").Append(valueExpression).Append(';')
             .AppendLine();
     }
 
@@ -1396,7 +1395,7 @@ public sealed class InitializeComponentEmitter
             return false;
         }
 
-        var member = _typeSystem.FindMember(_targetClass!, handlerName, true);
+        var member = _typeSystem.FindMember(_targetClass, handlerName, true);
         return member != null && member.Kind == XamlMemberKind.Method;
     }
 
@@ -1442,7 +1441,7 @@ public sealed class InitializeComponentEmitter
         builder.AppendLine("#nullable enable");
         builder.AppendLine();
 
-        var namespaceName = _targetClass!.NamespaceName;
+        var namespaceName = _targetClass.NamespaceName;
         var hasNamespace = !string.IsNullOrEmpty(namespaceName);
         if (hasNamespace)
         {
@@ -1453,7 +1452,7 @@ public sealed class InitializeComponentEmitter
         builder.Append(TypeIndent).Append("partial class ").Append(_targetClass.Name).AppendLine();
         builder.Append(TypeIndent).AppendLine("{");
 
-        if (_fields!.Length > 0)
+        if (_fields.Length > 0)
         {
             builder.Append(MemberIndent).AppendLine("// ---- XAML 中 x:Name 声明的控件字段 ----");
             builder.Append(_fields);
@@ -1502,7 +1501,7 @@ public sealed class InitializeComponentEmitter
             _hasError = true;
         }
 
-        _diagnostics!.Add(new XamlDiagnostic(kind, new XamlSourceLocation(_filePath, line, column, 0), messageArgs));
+        _diagnostics.Add(new XamlDiagnostic(kind, new XamlSourceLocation(_filePath, line, column, 0), messageArgs));
     }
 
     /// <summary>诊断定位到属性值字符串内容。</summary>
@@ -1516,7 +1515,7 @@ public sealed class InitializeComponentEmitter
         var location = attribute.ValueLine > 0
             ? new XamlSourceLocation(_filePath, attribute.ValueLine, attribute.ValueColumn, attribute.ValueLength)
             : new XamlSourceLocation(_filePath, attribute.Line, attribute.Column, 0);
-        _diagnostics!.Add(new XamlDiagnostic(kind, location, messageArgs));
+        _diagnostics.Add(new XamlDiagnostic(kind, location, messageArgs));
     }
 
     /// <summary>诊断定位到元素内容文本（属性元素单值转换失败等）。</summary>
@@ -1531,7 +1530,7 @@ public sealed class InitializeComponentEmitter
         var location = textNode != null
             ? new XamlSourceLocation(_filePath, textNode.Line, textNode.Column, textLength)
             : new XamlSourceLocation(_filePath, node.Line, node.Column, 0);
-        _diagnostics!.Add(new XamlDiagnostic(kind, location, messageArgs));
+        _diagnostics.Add(new XamlDiagnostic(kind, location, messageArgs));
     }
 
     private static XamlTextNode? FindFirstTextNode(XamlObjectNode node)
