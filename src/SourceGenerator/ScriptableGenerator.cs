@@ -1057,14 +1057,14 @@ namespace Torlerel.Xaml.SourceGenerator
                 // JsonValue.Create 没有 TimeSpan 重载，会落到依赖反射的泛型重载；按不变格式写成文本，与读入一致。
                 if (IsSystemType(type, "System", "TimeSpan"))
                 {
-                    expression = "global::System.Text.Json.Nodes.JsonValue.Create(value.ToString(\"c\", global::System.Globalization.CultureInfo.InvariantCulture))";
+                    expression = JsonValueTypeName + ".Create(value.ToString(\"c\", global::System.Globalization.CultureInfo.InvariantCulture))";
                     return true;
                 }
 
                 // 其余标量统一交给 JsonValue.Create 写出。
                 if (IsScalar(type))
                 {
-                    expression = "global::System.Text.Json.Nodes.JsonValue.Create(value)";
+                    expression = JsonValueTypeName + ".Create(value)";
                     return true;
                 }
                 return false;
@@ -1078,7 +1078,7 @@ namespace Torlerel.Xaml.SourceGenerator
                 {
                     return false;
                 }
-                expression = "global::Torlerel.Core.Scripting.ScriptableJsonCodec." + reader + "(node)";
+                expression = CodecTypeName + "." + reader + "(node)";
                 return true;
             }
 
