@@ -1,7 +1,7 @@
 namespace Torlerel.Xaml
 {
     /// <summary>
-    /// XAML 文档节点基类，供生成器、高亮和智能提示后续阶段复用。
+    /// XAML 文档节点基类，供生成器、高亮和智能提示复用。
     /// </summary>
     public abstract class XamlNode
     {

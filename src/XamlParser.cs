@@ -6,7 +6,7 @@ using System.Xml;
 namespace Torlerel.Xaml
 {
     /// <summary>
-    /// XAML 解析器。当前阶段将 XML 树转换为自己的节点模型。
+    /// XAML 解析器：将 XML 树转换为自己的节点模型。
     /// </summary>
     public static class XamlParser
     {
