@@ -36,7 +36,7 @@ namespace Torlerel.Xaml.SourceGenerator
         // 生成源码的固定落点。
         private const string GeneratedNamespace = "Torlerel.Core.Binding.Generated";
         private const string GeneratedClassName = "TorlerelBindingAccessors";
-        private const string GeneratedHintName = "TorlerelBindingAccessors.g.cs";
+        private const string GeneratedHintName = GeneratedClassName + ".g.cs";
 
         /// <inheritdoc />
         public void Initialize(IncrementalGeneratorInitializationContext context)
