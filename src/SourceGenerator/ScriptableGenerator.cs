@@ -715,7 +715,7 @@ namespace Torlerel.Xaml.SourceGenerator
                     if (type.TypeKind != TypeKind.Interface
                         && !(type is INamedTypeSymbol namedDictionary
                             && HasParameterlessConstructor(namedDictionary)
-                            && GetMembersWithBases(type).Any(member => member is IPropertySymbol { IsIndexer: true, DeclaredAccessibility: Accessibility.Public, SetMethod.DeclaredAccessibility: Accessibility.Public })))
+                            && new RoslynXamlTypeInfo(namedDictionary).HasPublicIndexer))
                     {
                         AppendUnsupportedReadBody(typeName);
                         return;
